@@ -151,7 +151,7 @@ namespace CraftableCompanion
                     // Revive the companion
                     Revive();
                     Api.World.PlaySoundAt(new AssetLocation("game:sounds/player/messycraft"), this, null, true, 32f, 1f);
-                    Api.World.PlaySoundAt(new AssetLocation("repairablelocust:sounds/automatonrepair"), this, null, true, 32f, 1f);
+                    Api.World.PlaySoundAt(new AssetLocation("craftablecompanion:sounds/automatonrepair"), this, null, true, 32f, 1f);
 
                     // Ownership claiming in OnGameTick waits for repairCooldown to reach zero. So
                     // after a revive the owner is re-claimed about one second later, not at once.
