@@ -25,7 +25,11 @@ namespace CraftableCompanion
 
     public class EntityCraftableCompanion : EntityGlowingAgent
     {
-        public bool lightEmitting;
+        public bool lightEmitting
+        {
+            get => WatchedAttributes.GetBool("lightEmitting", false);
+            set => WatchedAttributes.SetBool("lightEmitting", value);
+        }
 
         /// <summary>
         /// Returning null emits no light. Otherwise the light configured for the entity type is
@@ -372,6 +376,13 @@ namespace CraftableCompanion
                         if (dlg.TryOpen())
                         {
                             (entity.World.Api as ICoreClientAPI).Network.SendPacketClient(inv.Open(servPlayer));
+                        }
+                        else
+                        {
+                            // A dialog that did not open never closes, so it is released at once
+                            dlg.Dispose();
+                            dlg = null;
+                            return;
                         }
 
                         // Release the dialog once it has been closed

@@ -30,7 +30,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Light_SprintRightClickTogglesIt()
+    public void Light_SprintRightClickTogglesIt_AndItIsKeptInTheWatchedAttributes()
     {
         Side side = Side.Server();
         Assert.Null(side.Companion.LightHsv);
@@ -38,6 +38,8 @@ public class JobTests
         side.Use(side.P1, sprint: true);
         Assert.Equal(new byte[] { 8, 2, 14 }, side.Companion.LightHsv);
         Assert.Equal(1, side.Played("craftablecompanion:sounds/lighttoggle"));
+        Entity again = side.Api.World.SpawnEntity(Side.TypeFile, side.Companion.WatchedAttributes);
+        Assert.Equal(new byte[] { 8, 2, 14 }, again.LightHsv);
 
         side.Use(side.P1, sprint: true);
         Assert.Null(side.Companion.LightHsv);
