@@ -465,9 +465,9 @@ namespace CraftableCompanion
             base.OnGameTick(deltaTime);
             
             // Reset interaction debounce cooldown timer on server side
-            ICoreAPI sapi = entity.World.Api;
+            ICoreAPI api = entity.World.Api;
             // The cooldown only counts down on the server.
-            if (sapi.Side == EnumAppSide.Server && interactCooldown > 0)
+            if (api.Side == EnumAppSide.Server && interactCooldown > 0)
             {
                 interactCooldown -= deltaTime;
                 if (interactCooldown < 0f)
